@@ -163,7 +163,7 @@ namespace ValheimSupersampling
                 if (previous != display.Phase)
                 {
                     notice = display.Notice;
-                    if (display.Phase == SwitchPhase.Off)
+                    if (display.Phase == SwitchPhase.Idle)
                     {
                         // Reaching Off applies afterRestoreMode. That is InGame after a DSR to
                         // InGame change, the pre-DSR mode after a cancel, and Off after TurnOff or
@@ -256,7 +256,7 @@ namespace ValheimSupersampling
                 // Exit is skipped when the transaction is already Off, or when it is already
                 // Restoring and no longer in DSR. In every other phase, including a Restoring that
                 // is still in DSR, a restore is requested.
-                if (display != null && display.Phase != SwitchPhase.Off && (display.Phase != SwitchPhase.Restoring || display.InDsr)) display.Exit(Now);
+                if (display != null && display.Phase != SwitchPhase.Idle && (display.Phase != SwitchPhase.Restoring || display.InDsr)) display.Exit(Now);
             }
             catch (Exception ex) { LogWarning("Restore request failed: " + ex.GetBaseException().Message); }
             if (replaceNotice) notice = "Supersampling off. Restoring the previous display mode if needed.";

@@ -200,7 +200,7 @@ namespace ValheimSupersampling
         {
             // Nothing happens when no switch was ever made, or the state is already back to the
             // original mode.
-            if (original == null || Phase == SwitchPhase.Inactive) return;
+            if (original == null || Phase == SwitchPhase.Idle) return;
             Restore(original, false, now, "Previous resolution restored.");
         }
 
@@ -232,7 +232,7 @@ namespace ValheimSupersampling
             if (matchingFrames >= 3)
             {
                 if (Phase == SwitchPhase.Applying) { Phase = SwitchPhase.Confirming; deadline = now + 15.0; Notice = "Keep this resolution?"; return; }
-                Phase = restoreToActive ? SwitchPhase.Active : SwitchPhase.Inactive;
+                Phase = restoreToActive ? SwitchPhase.Active : SwitchPhase.Idle;
                 // The recovery record and original are dropped only after a verified return to the
                 // non-higher mode.
                 if (!restoreToActive) { host.ClearRecovery(); original = null; }

@@ -327,8 +327,7 @@ namespace UnityEngine
 
     public sealed class RectOffset
     {
-        public int left, right, top, bottom;
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public RectOffset(int left, int right, int top, int bottom) { }
     }
 
     public sealed class GUIStyle

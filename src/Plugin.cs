@@ -536,7 +536,7 @@ namespace ValheimSupersampling
                 GUI.enabled = display.Phase == SwitchPhase.Confirming;
                 if (Button("Keep")) { if (display.Keep()) notice = display.Notice; }
                 GUI.enabled = true;
-                if (Button("Revert")) CancelDisplay();
+                if (Button("Revert")) { try { CancelDisplay(); } catch (Exception ex) { notice = "Display restore failed; recovery is saved for next launch: " + ex.GetBaseException().Message; LogWarning(notice); } }
                 GUILayout.EndHorizontal();
                 GUILayout.EndVertical();
             }

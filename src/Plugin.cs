@@ -285,25 +285,25 @@ namespace ValheimSupersampling
             int appliedWidth = display.InDsr && display.Original != null ? display.Original.Width : Screen.width;
             int appliedHeight = display.InDsr && display.Original != null ? display.Original.Height : Screen.height;
             string detail;
-            int worldWidth, worldHeight, output, __unused;
+            int referenceWidth, referenceHeight;
             // For SystemDSR the scale passed is 100, so this only checks the output size against
-            // the texture limit. The in-game scale plays no part there. The height result is not
+            // the texture limit. The in-game scale plays no part there. The size results are not
             // needed.
             if (!RenderMath.TrySize(appliedWidth, appliedHeight, draftMode == SamplingMode.InGame ? scale : 100f,
-                SystemInfo.maxTextureSize, out output, out __unused, out detail)) { notice = detail; return; }
+                SystemInfo.maxTextureSize, out _, out _, out detail)) { notice = detail; return; }
             // TrySize runs first, so for an out-of-range scale its message can be shown instead of
             // this one.
             if (scale < 100f || scale > 300f || float.IsNaN(scale) || float.IsInfinity(scale))
             { notice = "Use a render scale from 100% to 300%."; return; }
-            if (!int.TryParse(nativeWidthText, out worldWidth) || !int.TryParse(nativeHeightText, out worldHeight) ||
-                worldWidth < 320 || worldHeight < 240 ||
-                worldWidth > 16384 || worldHeight > 16384)
+            if (!int.TryParse(nativeWidthText, out referenceWidth) || !int.TryParse(nativeHeightText, out referenceHeight) ||
+                referenceWidth < 320 || referenceHeight < 240 ||
+                referenceWidth > 16384 || referenceHeight > 16384)
             { notice = "Enter the monitor's native width and height."; return; }
             // The native reference is locked while in DSR because the mode list and the restore
             // both use it. Changing it now would point them at a different monitor size.
             if (display.InDsr)
             {
-                if (worldWidth != NativeWidth || worldHeight != NativeHeight)
+                if (referenceWidth != NativeWidth || referenceHeight != NativeHeight)
                 { notice = "Turn DSR off before changing the native display reference."; return; }
             }
             DisplayMode selected = null;
@@ -316,7 +316,7 @@ namespace ValheimSupersampling
                 if (selectedResolution < 0 || selectedResolution >= resolutions.Count)
                 { notice = "No higher system resolution is selected. Enable DSR/DLDSR in the driver, then refresh."; return; }
                 selected = resolutions[selectedResolution];
-                if (!RenderMath.IsHigher(selected, worldWidth, worldHeight))
+                if (!RenderMath.IsHigher(selected, referenceWidth, referenceHeight))
                 { notice = "Choose a resolution above the native reference."; return; }
                 // The mode list can be stale after a driver or monitor change, so the selected key
                 // is checked again against the live list just before switching.
@@ -324,7 +324,7 @@ namespace ValheimSupersampling
                 { notice = "That display mode is no longer available. Refresh the list."; return; }
             }
             scaleEntry.Value = scale; keepUiEntry.Value = draftKeepUi; mipEntry.Value = draftMipmaps;
-            uiAdjustmentEntry.Value = draftUiAdjustment; nativeWidthEntry.Value = worldWidth; nativeHeightEntry.Value = worldHeight;
+            uiAdjustmentEntry.Value = draftUiAdjustment; nativeWidthEntry.Value = referenceWidth; nativeHeightEntry.Value = referenceHeight;
             Renderer.ReleaseAll();
             if (draftMode == SamplingMode.SystemDSR)
             {

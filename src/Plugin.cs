@@ -101,7 +101,7 @@ namespace ValheimSupersampling
             displayHost = new UnityDisplayHost(Path.Combine(Paths.ConfigPath, Id + ".recovery.json"));
             display = new DisplayTransaction(displayHost);
             Logger.LogInfo(Name + " " + Version + "; Unity " + Application.unityVersion + "; " + SystemInfo.graphicsDeviceName + "; " + SystemInfo.graphicsDeviceType);
-            Logger.LogInfo("Reference target: Valheim 1.0.16; Unity 6000.0.75f1; BepInExPack 5.4.2351. Runtime hooks are checked separately.");
+            Logger.LogInfo("Reference target: Valheim " + GameApiContract.ReferenceGame + "; Unity " + GameApiContract.ReferenceUnity + "; BepInExPack " + GameApiContract.RequiredBepInExPack + ". Runtime hooks are checked separately.");
             Logger.LogInfo("Press " + menuKey.Value + " for settings; " + resetKey.Value + " for emergency Off.");
         }
 
@@ -641,7 +641,7 @@ namespace ValheimSupersampling
                 builder.AppendLine(Name + " " + Version);
                 builder.AppendLine("UTC: " + DateTime.UtcNow.ToString("O"));
                 builder.AppendLine("Unity: " + Application.unityVersion + "; game: " + Application.version);
-                builder.AppendLine("Reference target: Valheim 1.0.16; Unity 6000.0.75f1; BepInExPack 5.4.2351");
+                builder.AppendLine("Reference target: Valheim " + GameApiContract.ReferenceGame + "; Unity " + GameApiContract.ReferenceUnity + "; BepInExPack " + GameApiContract.RequiredBepInExPack);
                 builder.AppendLine("Loaded BepInEx: " + typeof(BaseUnityPlugin).Assembly.GetName().Version);
                 builder.AppendLine("GPU: " + SystemInfo.graphicsDeviceName + "; VRAM MiB: " + SystemInfo.graphicsMemorySize);
                 builder.AppendLine("Graphics: " + SystemInfo.graphicsDeviceType + "; " + SystemInfo.graphicsDeviceVersion);

@@ -98,10 +98,10 @@ namespace ValheimSupersampling
             // This is the relative difference between the mode's aspect ratio and the native one.
             // 3840x2160 against 1920x1080 gives 0. 2560x1600 against 1920x1080 gives about 0.1 and
             // is rejected by the 1.5% limit.
-            double m = Math.Abs((double)mode.Width / mode.Height / ((double)nativeWidth / nativeHeight) - 1.0);
+            double aspectDifference = Math.Abs((double)mode.Width / mode.Height / ((double)nativeWidth / nativeHeight) - 1.0);
             // Both sides must be strictly larger. A mode that is wider but the same height does
             // not count.
-            return mode.Width > nativeWidth && mode.Height > nativeHeight && m < 0.015;
+            return mode.Width > nativeWidth && mode.Height > nativeHeight && aspectDifference < 0.015;
         }
 
         public static List<DisplayMode> HigherModes(IEnumerable<DisplayMode> modes, int width, int height)
@@ -350,7 +350,7 @@ namespace ValheimSupersampling
             {
                 // This counts only entries whose component is still alive and that hold a texture.
                 // Entries set to null in output-resolution mode are excluded.
-                return owned.Count(kv => (bool)kv.Key && kv.Value);
+                return owned.Count(kv => kv.Key && kv.Value);
             }
         }
 
@@ -471,16 +471,16 @@ namespace ValheimSupersampling
                     owned[instance] = rt;
                     for (int i = 0; i < subscribers.Count; i++)
                     {
-                        Component buffer = subscribers[i] as Component;
-                        if (buffer != null && buffer) bufferCreated.Invoke(buffer, new object[] { instance, rt });
+                        Component subscriber = subscribers[i] as Component;
+                        if (subscriber != null && subscriber) bufferCreated.Invoke(subscriber, new object[] { instance, rt });
                     }
                 }
                 catch
                 {
                     // The new texture is destroyed only if it was not installed in the field. An
                     // installed one is released by the caller's Release.
-                    RenderTexture now = textureField.GetValue(instance) as RenderTexture;
-                    if (rt && rt != now) { rt.Release(); UnityEngine.Object.Destroy(rt); }
+                    RenderTexture installed = textureField.GetValue(instance) as RenderTexture;
+                    if (rt && rt != installed) { rt.Release(); UnityEngine.Object.Destroy(rt); }
                     throw;
                 }
                 plugin.LogInfo("World " + w + "x" + h + " -> output/UI " + Screen.width + "x" + Screen.height +

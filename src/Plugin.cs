@@ -165,7 +165,7 @@ namespace ValheimSupersampling
                     notice = display.Notice;
                     if (display.Phase == SwitchPhase.Idle)
                     {
-                        // Reaching Off applies afterRestoreMode. That is InGame after a DSR to
+                        // Reaching Idle applies afterRestoreMode. That is InGame after a DSR to
                         // InGame change, the pre-DSR mode after a cancel, and Off after TurnOff or
                         // recovery.
                         RuntimeMode = afterRestoreMode; modeEntry.Value = afterRestoreMode; Config.Save(); LoadDraft();
@@ -253,7 +253,7 @@ namespace ValheimSupersampling
             if (modeEntry != null) { modeEntry.Value = SamplingMode.Off; Config.Save(); }
             try
             {
-                // Exit is skipped when the transaction is already Off, or when it is already
+                // Exit is skipped when the transaction is already Idle, or when it is already
                 // Restoring and no longer in DSR. In every other phase, including a Restoring that
                 // is still in DSR, a restore is requested.
                 if (display != null && display.Phase != SwitchPhase.Idle && (display.Phase != SwitchPhase.Restoring || display.InDsr)) display.Exit(Now);
@@ -353,7 +353,7 @@ namespace ValheimSupersampling
             }
             else
             {
-                // Going from DSR to InGame restores the original output first. The Off transition
+                // Going from DSR to InGame restores the original output first. The Idle transition
                 // in Update then applies afterRestoreMode and activates InGame.
                 if (display.InDsr)
                 {
